@@ -3,6 +3,8 @@ using System.Text.RegularExpressions;
 
 namespace LethalMoon;
 
+public enum InteriorPart { None, Doorway, ScrapSpot, VentSpot, EntranceSpot, FireSpot }
+
 // Recognizes diner marker objects by name, each with an optional _N suffix:
 //   Doorway, ScrapSpot, VentSpot, EntranceSpot, FireSpot
 public static class InteriorMarker
