@@ -75,12 +75,16 @@ public sealed class Lobby
     }
 
     /// <summary>
-    /// Routes the ship to the moon and lands; disposing it takes off and sets the round back.
+    /// Routes the ship to the moon and lands, unless the lever is already pulled; disposing it
+    /// takes off and sets the round back.
     /// </summary>
     public IDisposable Land()
     {
-        Start.ChangeLevelServerRpc(Moon.levelID, 0);
-        UnityEngine.Object.FindObjectOfType<StartMatchLever>().PullLever();
+        if (!MoonScene.isLoaded)
+        {
+            Start.ChangeLevelServerRpc(Moon.levelID, 0);
+            UnityEngine.Object.FindObjectOfType<StartMatchLever>().PullLever();
+        }
         for (int i = 0; i < 400 && !Start.shipHasLanded; i++)
             Frames.Step(Game.Frame);
         return new Landing(this);
