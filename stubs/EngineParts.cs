@@ -23,7 +23,6 @@ namespace UnityEngine
         }
 
         public Transform root => parentTransform == null ? this : parentTransform.root;
-        public int childCount => children.Count;
 
         // Keeps the world position and rotation, as Unity does by default.
         public void SetParent(Transform newParent)
@@ -44,7 +43,6 @@ namespace UnityEngine
             rotation = turned;
         }
 
-        public Transform GetChild(int index) => children[index];
         public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
@@ -184,13 +182,8 @@ namespace UnityEngine
 
         // What it was asked to play, so a horn, a siren or a drip can be seen.
         public readonly List<AudioClip> played = new();
-        public bool isPlaying { get; private set; }
 
-        public void Play()
-        {
-            isPlaying = true;
-            played.Add(clip);
-        }
+        public void Play() => played.Add(clip);
 
         public void PlayOneShot(AudioClip oneShot, float volumeScale = 1f) => played.Add(oneShot);
     }
