@@ -82,8 +82,6 @@ namespace UnityEngine
         internal Scene.Data scene;
         string tagName = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
-
         // A new object is a root of the active scene.
         public GameObject(string name) : this(name, SceneManager.GetActiveScene().data) { }
 
@@ -99,7 +97,6 @@ namespace UnityEngine
         internal static GameObject Asset(string name) => new(name, null);
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public bool activeSelf { get; private set; } = true;
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
