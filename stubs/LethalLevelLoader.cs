@@ -40,7 +40,6 @@ namespace LethalLevelLoader
         public DungeonFlow DungeonFlow;
         public string DungeonName;
         public float MapTileSize;
-        public AudioClip FirstTimeDungeonAudio;
         public LevelMatchingProperties LevelMatchingProperties;
 
         // Internal, as in the library, where a mod reaches it by reflection.
@@ -48,7 +47,6 @@ namespace LethalLevelLoader
         {
             var flow = CreateInstance<ExtendedDungeonFlow>();
             flow.DungeonFlow = dungeonFlow;
-            flow.FirstTimeDungeonAudio = firstTimeDungeonAudio;
             flow.LevelMatchingProperties = CreateInstance<LevelMatchingProperties>();
             return flow;
         }
@@ -56,7 +54,7 @@ namespace LethalLevelLoader
 
     public sealed class ExtendedMod : ScriptableObject
     {
-        public string ModName, AuthorName;
+        public string ModName;
         public List<ExtendedLevel> ExtendedLevels = new();
         public List<ExtendedDungeonFlow> ExtendedDungeonFlows = new();
         public List<string> StreamingLethalBundleNames = new();
@@ -66,7 +64,6 @@ namespace LethalLevelLoader
             var mod = CreateInstance<ExtendedMod>();
             mod.name = modName;
             mod.ModName = modName;
-            mod.AuthorName = authorName;
             mod.ExtendedLevels.AddRange(extendedContents.OfType<ExtendedLevel>());
             mod.ExtendedDungeonFlows.AddRange(extendedContents.OfType<ExtendedDungeonFlow>());
             return mod;
