@@ -40,7 +40,7 @@ public static class DinerRules
     public static bool IsLunar(int seed) => new Random(seed + 7777).NextDouble() < LunarChance;
 
     // Dark inside, violent out, the way the Titan Storm trades one against the other.
-    public static int InsidePower(int baseline, bool lunar) => lunar ? baseline : Math.Max(1, (int)Math.Round(baseline * InsideShare));
+    public static int InsidePower(int baseline, bool lunar) => lunar ? Math.Max(1, (int)Math.Round(baseline * InsideShare)) : baseline;
     public static int OutsidePower(int baseline, bool lunar) => lunar ? (int)Math.Round(baseline * LunarOutside) : baseline;
 
     public static int OldBirds(bool lunar) => lunar ? 1 : 0;

@@ -82,5 +82,8 @@ internal static class InteriorLook
             }
             yield return new WaitForSeconds(0.2f);
         }
+        // The profile and its components outlive the scene, so they go with it.
+        foreach (VolumeComponent part in profile.components) Object.Destroy(part);
+        Object.Destroy(profile);
     }
 }

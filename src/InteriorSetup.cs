@@ -38,6 +38,7 @@ namespace LethalMoon
         private static ManualLogSource log;
         private static Dictionary<string, GameObject> rooms;
         private static bool finished;
+        private static bool furnishing;
 
         internal static ExtendedDungeonFlow Create(AssetBundle bundle, string pluginFolder, ManualLogSource logger)
         {
@@ -74,11 +75,12 @@ namespace LethalMoon
             try
             {
                 // Furnish adds components and moves markers, so a second run would duplicate
-                // spawners and props. A failed run leaves 'finished' false, so the next call tries
-                // again.
+                // spawners and props. A run that stops before it changes the rooms leaves
+                // 'finished' false, so the next call tries again; one that fails after is not
+                // repeated.
                 if (!finished)
                 {
-                    if (!Furnish()) return false;
+                    if (furnishing || !Furnish()) return false;
                     finished = true;
                 }
                 if (flow.LevelMatchingProperties == null)
@@ -143,6 +145,7 @@ namespace LethalMoon
                 (vent == null, "vent"), (scrapGroup == null, "scrap group"), (door == null, "door") }
                 .Where(m => m.Item1).Select(m => m.Item2).ToArray();
             if (missing.Length > 0) { Warn("missing vanilla parts: " + string.Join(", ", missing)); return false; }
+            furnishing = true;
 
             // Doorways: every doorway of the rooms connects through that door.
             foreach (var doorway in rooms.Values.SelectMany(r => r.GetComponentsInChildren<Doorway>(true)))

@@ -133,5 +133,8 @@ internal static class LunarEclipse
             }
             yield return new WaitForSeconds(0.2f);
         }
+        // The profile and its colour component outlive the scene, so they go with it.
+        Object.Destroy(adjust);
+        Object.Destroy(profile);
     }
 }

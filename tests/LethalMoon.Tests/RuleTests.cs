@@ -20,9 +20,9 @@ public class RuleTests
     {
         double lunar = Enumerable.Range(0, 10000).Count(DinerRules.IsLunar) / 10000.0;
         Assert.InRange(lunar, 0.06, 0.10);
-        Assert.Equal(12, DinerRules.InsidePower(20, false));
-        Assert.Equal(20, DinerRules.InsidePower(20, true));
-        Assert.Equal(1, DinerRules.InsidePower(1, false));
+        Assert.Equal(20, DinerRules.InsidePower(20, false));
+        Assert.Equal(12, DinerRules.InsidePower(20, true));
+        Assert.Equal(1, DinerRules.InsidePower(1, true));
         Assert.Equal(10, DinerRules.OutsidePower(10, false));
         Assert.Equal(15, DinerRules.OutsidePower(10, true));
         Assert.Equal(0, DinerRules.OldBirds(false));

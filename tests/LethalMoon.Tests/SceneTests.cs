@@ -146,7 +146,7 @@ public class SceneTests(Lobby lobby)
             LunarEclipse.Force = true;
             lobby.Start.SetPlanetsWeather();
             Assert.Equal(LevelWeatherType.Eclipsed, moon.currentWeather);
-            Assert.Equal(titan.maxEnemyPowerCount, moon.maxEnemyPowerCount);
+            Assert.Equal(12, moon.maxEnemyPowerCount); // 0.6 of Titan's 20
             Assert.Equal(DinerRules.OutsidePower(titan.maxOutsideEnemyPowerCount, true), moon.maxOutsideEnemyPowerCount);
             Assert.Equal("* 77 Bikini Bottom (Lunar Eclipse)", Object.FindObjectOfType<Terminal>().TextPostProcess("* 77 Bikini Bottom (Eclipsed)"));
             using (lobby.Land())
@@ -180,7 +180,7 @@ public class SceneTests(Lobby lobby)
         {
             LunarEclipse.Force = false;
             lobby.Start.SetPlanetsWeather();
-            Assert.Equal(DinerRules.InsidePower(lobby.Titan.maxEnemyPowerCount, false), moon.maxEnemyPowerCount);
+            Assert.Equal(lobby.Titan.maxEnemyPowerCount, moon.maxEnemyPowerCount);
             Assert.Equal("* 77 Bikini Bottom (Eclipsed)", Object.FindObjectOfType<Terminal>().TextPostProcess("* 77 Bikini Bottom (Eclipsed)"));
             lobby.Start.currentLevel = moon;
             moon.currentWeather = LevelWeatherType.Eclipsed;
