@@ -7,7 +7,6 @@ using HarmonyLib;
 using BepInEx.Logging;
 using UnityEngine;
 using UnityEngine.AI;
-using Unity.Netcode;
 
 namespace LethalMoon
 {

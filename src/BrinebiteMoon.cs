@@ -4,13 +4,9 @@ using System.Linq;
 using System.Reflection;
 using BepInEx.Logging;
 using DunGen.Graph;
-using GameNetcodeStuff;
 using HarmonyLib;
 using LethalLevelLoader;
-using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.Rendering;
-using UnityEngine.Rendering.HighDefinition;
 using Object = UnityEngine.Object;
 
 namespace LethalMoon;

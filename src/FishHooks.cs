@@ -2,7 +2,6 @@ using System.Collections;
 using BepInEx.Logging;
 using GameNetcodeStuff;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace LethalMoon;
 

@@ -1,8 +1,6 @@
-using System;
 using System.Collections;
 using System.Linq;
 using BepInEx.Logging;
-using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

@@ -1,7 +1,5 @@
 using System.IO;
 using BepInEx;
-using BepInEx.Logging;
-using UnityEngine;
 
 namespace LethalMoon;
 

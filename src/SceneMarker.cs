@@ -1,7 +1,3 @@
-using System;
-using System.Linq;
-using UnityEngine;
-
 namespace LethalMoon;
 
 public static class SceneMarker

@@ -1,14 +1,6 @@
 using System.Collections.Generic;
-using BepInEx;
 using BepInEx.Logging;
-using DunGen;
-using DunGen.Graph;
-using DunGen.Adapters;
-using GameNetcodeStuff;
 using HarmonyLib;
-using LethalLevelLoader;
-using TMPro;
-using Unity.Netcode;
 using UnityEngine;
 using System.Collections;
 using UnityEngine.SceneManagement;

@@ -1,14 +1,4 @@
 using System;
-using System.Linq;
-using BepInEx.Logging;
-using DunGen.Graph;
-using GameNetcodeStuff;
-using HarmonyLib;
-using LethalLevelLoader;
-using TMPro;
-using Unity.Netcode;
-using UnityEngine;
-using UnityEngine.SceneManagement;
 
 namespace LethalMoon
 {

@@ -1,8 +1,6 @@
 using System.Collections;
 using System.Linq;
 using BepInEx.Logging;
-using DunGen;
-using DunGen.Graph;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

@@ -1,6 +1,3 @@
-using HarmonyLib;
-using LethalLevelLoader;
-using System.Linq;
 using UnityEngine;
 
 namespace LethalMoon

@@ -2,12 +2,8 @@ using System.Collections;
 using System.Linq;
 using BepInEx.Logging;
 using DunGen;
-using DunGen.Graph;
 using GameNetcodeStuff;
 using HarmonyLib;
-using LethalLevelLoader;
-using TMPro;
-using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

@@ -1,5 +1,5 @@
 // Stand-in for DunGen, the dungeon generator the game builds its interiors with (DunGen,
-// DunGen.Graph, DunGen.Adapters): data only. Nothing generates here; the host or a test lays the
+// DunGen.Graph): data only. Nothing generates here; the host or a test lays the
 // generated dungeon into RoundManager.dungeonGenerator.Generator.
 using System.Collections.Generic;
 using UnityEngine;
@@ -150,10 +150,4 @@ namespace DunGen.Graph
         public List<GlobalPropSettings> GlobalProps = new();
         public List<TileInjectionRule> TileInjectionRules = new();
     }
-}
-
-namespace DunGen.Adapters
-{
-    // The namespace SceneSetup imports; nothing in it is called.
-    public abstract class BaseAdapter : MonoBehaviour { }
 }

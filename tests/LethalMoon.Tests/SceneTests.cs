@@ -1,5 +1,4 @@
 using System.Linq;
-using TMPro;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Rendering;
