@@ -28,12 +28,12 @@ internal static class LunarEclipse
     public static void Enable(SelectableLevel moon, ManualLogSource logger)
     {
         level = moon; log = logger;
-        var h = new Harmony("com.lethalmoon.plugin.lunar");
-        h.Patch(AccessTools.Method(typeof(StartOfRound), "SetPlanetsWeather"),
+        var harmony = new Harmony("com.lethalmoon.plugin.lunar");
+        harmony.Patch(AccessTools.Method(typeof(StartOfRound), "SetPlanetsWeather"),
             postfix: new HarmonyMethod(typeof(LunarEclipse), "Decide"));
-        h.Patch(AccessTools.Method(typeof(StartOfRound), "SetMapScreenInfoToCurrentLevel"),
+        harmony.Patch(AccessTools.Method(typeof(StartOfRound), "SetMapScreenInfoToCurrentLevel"),
             postfix: new HarmonyMethod(typeof(LunarEclipse), "OnMapScreen"));
-        h.Patch(AccessTools.Method(typeof(Terminal), "TextPostProcess"),
+        harmony.Patch(AccessTools.Method(typeof(Terminal), "TextPostProcess"),
             postfix: new HarmonyMethod(typeof(LunarEclipse), "OnTerminalText"));
     }
 

@@ -83,7 +83,7 @@ internal static class NightCurrentRun
             var start = StartOfRound.Instance;
             var tod = TimeOfDay.Instance;
             var me = GameNetworkManager.Instance == null ? null : GameNetworkManager.Instance.localPlayerController;
-            var trickle = 0f;
+            var volume = 0f;
             if (tod != null && me != null && start.shipHasLanded && !start.shipIsLeaving)
             {
                 var t = TimeOverride ?? tod.normalizedTimeOfDay;
@@ -98,11 +98,11 @@ internal static class NightCurrentRun
                     && !me.isInHangarShipRoom && me.thisController.enabled;
                 if (caught && g.strength > 0)
                 {
-                    var slot14 = Mathf.FloorToInt(t * NightCurrent.Cycles);
-                    if (slot14 != slot)
+                    var now = Mathf.FloorToInt(t * NightCurrent.Cycles);
+                    if (now != slot)
                     {
-                        slot = slot14;
-                        log.LogInfo($"BRINEBITE current: gust {slot14} dir=({g.x:F2},{g.z:F2})");
+                        slot = now;
+                        log.LogInfo($"BRINEBITE current: gust {now} dir=({g.x:F2},{g.z:F2})");
                     }
                     var dir = new Vector3(g.x, 0, g.z);
                     var ext = me.externalForces;
@@ -114,16 +114,16 @@ internal static class NightCurrentRun
                     if (along < g.strength) ext += dir * (g.strength - along);
                     me.externalForces = ext;
                     // At full strength the hum reaches 0.7.
-                    trickle = g.strength / NightCurrent.Top * 0.7f;
+                    volume = g.strength / NightCurrent.Top * 0.7f;
                 }
                 else if (caught && NightCurrent.Warning(t, night, day))
                 {
-                    trickle = 0.12f;
+                    volume = 0.12f;
                 }
             }
             // Volume changes by at most 0.6 per second, so fading from 0.7 to silence takes about
             // 1.2 s.
-            hum.volume = Mathf.MoveTowards(hum.volume, trickle, Time.deltaTime * 0.6f);
+            hum.volume = Mathf.MoveTowards(hum.volume, volume, Time.deltaTime * 0.6f);
             yield return null;
         }
     }

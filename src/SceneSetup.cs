@@ -57,13 +57,13 @@ namespace LethalMoon
                 }
             log.LogInfo($"BRINEBITE markers applied={placed} failed={failed}");
 
-            int glazed = 0;
+            int attached = 0;
             // This is a separate pass, so every marker's tag and layer is already set when
             // TryAttach looks at a transform.
             foreach (GameObject root in scene.GetRootGameObjects())
                 foreach (Transform t in root.GetComponentsInChildren<Transform>(true))
-                    if (EntranceSetup.TryAttach(t)) glazed++;
-            log.LogInfo($"BRINEBITE entrances attached={glazed}");
+                    if (EntranceSetup.TryAttach(t)) attached++;
+            log.LogInfo($"BRINEBITE entrances attached={attached}");
 
             AddReverbPresets(scene);
 

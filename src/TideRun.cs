@@ -82,8 +82,8 @@ namespace LethalMoon
             Dungeon dungeon = null;
             while (scene.isLoaded && dungeon == null)
             {
-                RuntimeDungeon cached = RoundManager.Instance == null ? null : RoundManager.Instance.dungeonGenerator;
-                dungeon = cached?.Generator?.CurrentDungeon;
+                RuntimeDungeon runtime = RoundManager.Instance == null ? null : RoundManager.Instance.dungeonGenerator;
+                dungeon = runtime?.Generator?.CurrentDungeon;
                 yield return new WaitForSeconds(0.5f);
             }
             if (!scene.isLoaded) yield break;

@@ -18,9 +18,9 @@ namespace LethalMoon
             {
                 // Mixes the seed so neighbouring seeds don't share an answer; % 100 gives 0 to 99,
                 // and below 40 is a tide day.
-                uint seed2 = (uint)((seed * (int)0x9E3779B1 ^ ((uint)(seed * (int)0x9E3779B1) >> 15)) * (int)0x85EBCA77);
-                seed2 = (seed2 ^ (seed2 >> 13)) % 100u;
-                return seed2 < Percent;
+                uint mixed = (uint)((seed * (int)0x9E3779B1 ^ ((uint)(seed * (int)0x9E3779B1) >> 15)) * (int)0x85EBCA77);
+                mixed = (mixed ^ (mixed >> 13)) % 100u;
+                return mixed < Percent;
             }
         }
 
