@@ -147,7 +147,7 @@ namespace LethalMoon
             start.allowLocalPlayerDeath = false;
 
             // Round 2 on a later night routes again; the same scene name finds the level.
-            var level = start.levels.FirstOrDefault((l) => l.sceneName == "BrinebiteScene");
+            var level = start.levels.FirstOrDefault((l) => l.sceneName == BrinebiteMoon.SceneName);
             var terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
             if (level == null || terminal == null)
             {
@@ -193,15 +193,14 @@ namespace LethalMoon
 
             //take the player outside the ship and check that they stand on the ground
             float day = TimeOfDay.Instance.normalizedTimeOfDay;
-            var body = player;
             var outside = new Vector3(-14f, 1.5f, -14.4f);
             // Both flags are cleared before the teleport so the player no longer counts as aboard
             // where they land.
-            body.isInHangarShipRoom = false;
-            body.isInElevator = false;
-            body.TeleportPlayer(outside, false, 0f, false, true);
+            player.isInHangarShipRoom = false;
+            player.isInElevator = false;
+            player.TeleportPlayer(outside, false, 0f, false, true);
             yield return new WaitForSeconds(6f);
-            log.LogInfo(string.Format("AUTOTEST outside player={0:F2} grounded={1} dead={2}", body.transform.position, body.thisController.isGrounded, body.isPlayerDead));
+            log.LogInfo(string.Format("AUTOTEST outside player={0:F2} grounded={1} dead={2}", player.transform.position, player.thisController.isGrounded, player.isPlayerDead));
             ScreenCapture.CaptureScreenshot(Path.Combine(folder, "shot_outside_" + number + ".png"));
 
             yield return new WaitForSeconds(5f);
@@ -323,7 +322,7 @@ namespace LethalMoon
             // dividing by zero.
             var daySeconds = clock.totalTime / Mathf.Max(0.01f, clock.globalTimeSpeedMultiplier);
             // For a 700 s day: 700 / 14 = 50, 12 / 50 = 0.24, (12 + 0.24) / 14 ≈ 0.874 of the day.
-            var nightAt = (12f + 12f / (daySeconds / 14f)) / 14f;
+            var nightAt = (12f + 12f / (daySeconds / NightCurrent.Cycles)) / NightCurrent.Cycles;
             foreach (var leg in new[] { ("night", nightAt), ("day", 0.3f) })
             {
                 NightCurrentRun.TimeOverride = leg.Item2;
@@ -428,7 +427,7 @@ namespace LethalMoon
             var daySeconds = clock.totalTime / Mathf.Max(0.01f, clock.globalTimeSpeedMultiplier);
             foreach (var leg in new[] { ("dry", -60f, low), ("deep", 210f, low), ("entrance", 210f, near), ("drained", 600f, low) })
             {
-                TideRun.TimeOverride = 0.4f + leg.Item2 / daySeconds;
+                TideRun.TimeOverride = TideSchedule.WarnAt + leg.Item2 / daySeconds;
                 // Waits for the water to settle at the new time before the player arrives.
                 yield return new WaitForSeconds(2f);
                 body.TeleportPlayer(leg.Item3.position + Vector3.up * 0.2f, false, 0f, false, true);

@@ -24,7 +24,7 @@ namespace LethalMoon
         static void OnSceneLoaded(Scene scene)
         {
             // Every other scene passes through untouched.
-            if (scene.name != "BrinebiteScene") return;
+            if (scene.name != BrinebiteMoon.SceneName) return;
             // Marker names become tags and layers; the Wall_ colliders are gathered on the way.
             int placed = 0, failed = 0;
             var walls = new List<Collider>();
